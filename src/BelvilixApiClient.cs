@@ -36,7 +36,7 @@ namespace RenroRel
             // portal address, compared ignoring case. Any mismatch returns false without touching
             // the stored record.
             if (saved == null || saved.user_id <= 0 || string.IsNullOrWhiteSpace(saved.access_token)
-                || !string.Equals(saved.portal_url, "https://portal.example", StringComparison.OrdinalIgnoreCase))
+                || !string.Equals(saved.portal_url, Program.PortalUrl, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -107,7 +107,7 @@ namespace RenroRel
                 user_id = userId,
                 username = username,
                 access_token = accessToken,
-                portal_url = "https://portal.example"
+                portal_url = Program.PortalUrl
             });
         }
 
@@ -610,7 +610,7 @@ namespace RenroRel
 
         private Dictionary<string, object> Send(string method, string path, object body, bool authenticated, bool includeSessionCookies)
         {
-            string url = "https://portal.example".TrimEnd('/') + path;
+            string url = Program.PortalUrl.TrimEnd('/') + path;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
             // When session cookies are excluded, a fresh container keeps this request from sending
