@@ -1,12 +1,13 @@
 // Stand-in for the BELVILIX API portal and its PPT service, so that the desktop assistant can be tried
 // and tested on a machine that cannot reach them. It is not the portal: it serves, on 127.0.0.1, the
 // endpoints that BelvilixApiClient calls, doing their work on state held in memory and loaded from a
-// JSON data file (portal-data.json). Quota cards are sold in the shop, so it starts with none and only a
+// JSON data file (portal-data.json). Given a state file, it keeps there what a portal keeps between
+// starts (users, API tokens, access tokens) and loads them from it when it exists. Quota cards are sold in the shop, so it starts with none and only a
 // test's own in-process call (AddCard) adds one. The PPT service leases licensed packages, so its
 // stand-in always refuses.
 // It reads HTTP itself: Mono's HttpListener answers a POST without a Content-Length with 411 before the
 // stand-in sees it, and that is how Mono's client sends a POST without a body.
-//   mono PortalStandIn.exe <port> <data file>
+//   mono PortalStandIn.exe <port> <data file> [<state file>]
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -65,13 +66,19 @@ namespace RenroRel.Stubs
         private readonly Dictionary<string, int> accessTokens = new Dictionary<string, int>();
         private readonly Dictionary<string, string> codes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, long> cards = new Dictionary<string, long>();
+        private readonly string stateFile;
+        private string savedState;
 
-        /// <summary>Port 0 takes a free one; Url tells which.</summary>
-        public PortalStandIn(int port, string dataFile, TextWriter log)
+        /// <summary>Port 0 takes a free one; Url tells which. Without a state file, all is kept in memory.</summary>
+        public PortalStandIn(int port, string dataFile, TextWriter log, string stateFile = null)
         {
             this.log = log;
+            this.stateFile = stateFile;
             data = (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(dataFile, Encoding.UTF8));
-            foreach (Dictionary<string, object> item in List(data, "users"))
+            Dictionary<string, object> state = stateFile != null && File.Exists(stateFile)
+                ? (Dictionary<string, object>)json.DeserializeObject(File.ReadAllText(stateFile, Encoding.UTF8))
+                : data;
+            foreach (Dictionary<string, object> item in List(state, "users"))
             {
                 users.Add(new User {
                     Id = (int)Number(item, "id"), Username = Text(item, "username"), Email = Text(item, "email"),
@@ -80,6 +87,18 @@ namespace RenroRel.Stubs
                     Require2fa = item.ContainsKey("require_2fa") && (bool)item["require_2fa"]
                 });
             }
+            foreach (Dictionary<string, object> item in List(state, "tokens"))
+            {
+                tokens.Add(new Token {
+                    Id = (int)Number(item, "id"), UserId = (int)Number(item, "user_id"), Status = (int)Number(item, "status"),
+                    Name = Text(item, "name"), Group = Text(item, "group"), Key = Text(item, "key")
+                });
+            }
+            foreach (KeyValuePair<string, object> pair in List(state, "access_tokens"))
+            {
+                accessTokens[pair.Key] = Convert.ToInt32(pair.Value, CultureInfo.InvariantCulture);
+            }
+            savedState = stateFile == null ? null : State();
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port.ToString(CultureInfo.InvariantCulture);
@@ -90,7 +109,8 @@ namespace RenroRel.Stubs
 
         public static void Main(string[] args)
         {
-            using (var standIn = new PortalStandIn(int.Parse(args[0], CultureInfo.InvariantCulture), args[1], Console.Out))
+            using (var standIn = new PortalStandIn(int.Parse(args[0], CultureInfo.InvariantCulture), args[1], Console.Out,
+                args.Length > 2 ? args[2] : null))
             {
                 Console.WriteLine("BELVILIX API stand-in listening on " + standIn.Url);
                 Thread.Sleep(Timeout.Infinite);
@@ -130,6 +150,7 @@ namespace RenroRel.Stubs
                         lock (cards)
                         {
                             answer = Handle(request, ref status);
+                            SaveState();
                         }
                     }
                     catch (Exception ex)
@@ -153,6 +174,33 @@ namespace RenroRel.Stubs
                     }
                 }
             }
+        }
+
+        /// <summary>Writes users, API tokens and access tokens to the state file when they changed.</summary>
+        private void SaveState()
+        {
+            string state = stateFile == null ? null : State();
+            if (state != savedState)
+            {
+                File.WriteAllText(stateFile, state, Encoding.UTF8);
+                savedState = state;
+            }
+        }
+
+        private string State()
+        {
+            return json.Serialize(new Dictionary<string, object> {
+                { "users", users.Select(u => new Dictionary<string, object> {
+                    { "id", u.Id }, { "username", u.Username }, { "email", u.Email }, { "password", u.Password },
+                    { "group", u.Group }, { "quota", u.Quota }, { "used_quota", u.UsedQuota },
+                    { "request_count", u.RequestCount }, { "require_2fa", u.Require2fa }
+                }).ToArray() },
+                { "tokens", tokens.Select(t => new Dictionary<string, object> {
+                    { "id", t.Id }, { "user_id", t.UserId }, { "status", t.Status }, { "name", t.Name },
+                    { "group", t.Group }, { "key", t.Key }
+                }).ToArray() },
+                { "access_tokens", accessTokens }
+            });
         }
 
         private static void Read(Stream stream, Request request)

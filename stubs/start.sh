@@ -1,8 +1,9 @@
 #!/usr/bin/env bash
 # Starts the assistant against the stand-ins of this folder: builds if needed, runs the portal
-# stand-in on a free loopback port (its output, the verification codes among it, goes to this
-# terminal), points the assistant at it, puts the stand-ins and .tools/ first on PATH, and stops the
-# stand-in when the window closes. Without a desktop: xvfb-run -a bash stubs/start.sh
+# stand-in on a free loopback port, keeping its state between starts in stubs/bin/portal-state.json
+# (its output, the verification codes among it, goes to this terminal), points the assistant at it,
+# puts the stand-ins and .tools/ first on PATH, and stops the stand-in when the window closes.
+# Without a desktop: xvfb-run -a bash stubs/start.sh
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build -nologo -v q "$top/src"
@@ -10,7 +11,7 @@ dotnet build -nologo -v q "$top/stubs"
 
 port=18080
 while (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do port=$((port + 1)); done
-mono "$top/stubs/bin/Debug/net48/PortalStandIn.exe" "$port" "$top/stubs/portal-data.json" &
+mono "$top/stubs/bin/Debug/net48/PortalStandIn.exe" "$port" "$top/stubs/portal-data.json" "$top/stubs/bin/portal-state.json" &
 standin=$!
 trap 'kill "$standin" 2>/dev/null' EXIT
 until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do
