@@ -50,6 +50,7 @@ namespace RenroRel
         private readonly Label requestCountLabel = new Label();
         private readonly TextBox baseUrlText = new TextBox();
         private readonly TextBox apiKeyText = new TextBox();
+        private Button showKeyButton;
         private readonly ComboBox pricingModelCombo = new ComboBox();
         private readonly Label inputPriceLabel = new Label();
         private readonly Label outputPriceLabel = new Label();
@@ -394,7 +395,7 @@ namespace RenroRel
             apiKeyText.UseSystemPasswordChar = true;
             apiCard.Controls.Add(apiKeyText);
 
-            var showKeyButton = CreateSmallButton("显示", 434, 72, 56);
+            showKeyButton = CreateSmallButton("显示", 434, 72, 56);
             showKeyButton.Click += (_, __) =>
             {
                 apiKeyText.UseSystemPasswordChar = !apiKeyText.UseSystemPasswordChar;
@@ -795,6 +796,7 @@ namespace RenroRel
             apiKeyText.Text = snapshot.ApiKey;
             // Every render masks the key again, even if it was shown before the refresh.
             apiKeyText.UseSystemPasswordChar = true;
+            showKeyButton.Text = "显示";
             RenderPricing(snapshot);
         }
 

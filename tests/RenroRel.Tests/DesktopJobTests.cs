@@ -94,6 +94,12 @@ namespace RenroRel.Tests
                     show.PerformClick();
                     Assert.True(key.UseSystemPasswordChar);
 
+                    show.PerformClick();
+                    ui.Click("RefreshButtonClick");
+                    ui.Until(() => ui.Text("dashboardStatusLabel") == "刷新完成。");
+                    Assert.True(key.UseSystemPasswordChar);
+                    Assert.Equal("显示", show.Text);
+
                     copyKey.PerformClick();
                     Assert.Equal("API Key 已复制。", ui.Text("dashboardStatusLabel"));
                     Assert.Equal(key.Text, Clipboard.GetText());
