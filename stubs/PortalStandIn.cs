@@ -2,9 +2,9 @@
 // and tested on a machine that cannot reach them. It is not the portal: it serves, on 127.0.0.1, the
 // endpoints that BelvilixApiClient calls, doing their work on state held in memory and loaded from a
 // JSON data file (portal-data.json). Given a state file, it keeps there what a portal keeps between
-// starts (users, API tokens, access tokens) and loads them from it when it exists. Quota cards are sold in the shop, so it starts with none and only a
-// test's own in-process call (AddCard) adds one. The PPT service leases licensed packages, so its
-// stand-in always refuses.
+// starts (users, API tokens, access tokens) and loads them from it when it exists. Quota cards are sold
+// in the shop, so it starts with none and only a test's own in-process call (AddCard) adds one. The PPT
+// service leases licensed packages, so its stand-in always refuses.
 // It reads HTTP itself: Mono's HttpListener answers a POST without a Content-Length with 411 before the
 // stand-in sees it, and that is how Mono's client sends a POST without a body.
 //   mono PortalStandIn.exe <port> <data file> [<state file>]

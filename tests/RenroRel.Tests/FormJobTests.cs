@@ -117,7 +117,7 @@ namespace RenroRel.Tests
                 Assert.Equal("你好，newcomer", ui.Text("accountTitleLabel"));
             });
         }
-    
+
         [Fact]
         public void DashboardShowsTheAccountAndTheDesktopKey()
         {
