@@ -1002,8 +1002,16 @@ namespace RenroRel
                 return;
             }
             // Clipboard.SetText throws on an empty string, which the whitespace check above rules
-            // out.
-            Clipboard.SetText(text);
+            // out. It throws ExternalException when another program holds the clipboard.
+            try
+            {
+                Clipboard.SetText(text);
+            }
+            catch (ExternalException exception)
+            {
+                SetDashboardBusy(false, "复制失败：" + exception.Message);
+                return;
+            }
             SetDashboardBusy(false, successMessage);
         }
 
