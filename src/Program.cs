@@ -819,17 +819,17 @@ namespace RenroRel
             pricingModelCombo.Enabled = true;
 
             // 优先保留当前选择，否则依次尝试默认模型，都没有时选第一项。
-            int index2 = FindPricingModelIndex(snapshot, previous);
-            if (index2 < 0) index2 = FindPricingModelIndex(snapshot, "gpt-6.1-sol");
-            if (index2 < 0) index2 = FindPricingModelIndex(snapshot, "gpt-6-sol");
-            if (index2 < 0) index2 = FindPricingModelIndex(snapshot, "gpt-6-astra");
-            if (index2 < 0) index2 = FindPricingModelIndex(snapshot, "gpt-5.6-sol");
-            if (index2 < 0) index2 = FindPricingModelIndex(snapshot, "gpt-5.5");
+            int selectedIndex = FindPricingModelIndex(snapshot, previous);
+            if (selectedIndex < 0) selectedIndex = FindPricingModelIndex(snapshot, "gpt-6.1-sol");
+            if (selectedIndex < 0) selectedIndex = FindPricingModelIndex(snapshot, "gpt-6-sol");
+            if (selectedIndex < 0) selectedIndex = FindPricingModelIndex(snapshot, "gpt-6-astra");
+            if (selectedIndex < 0) selectedIndex = FindPricingModelIndex(snapshot, "gpt-5.6-sol");
+            if (selectedIndex < 0) selectedIndex = FindPricingModelIndex(snapshot, "gpt-5.5");
             // After Items.Clear() the index is -1, so any assignment here raises
             // SelectedIndexChanged, and that handler fills the price labels. The handler reads
             // currentSnapshot rather than the snapshot argument, so callers must assign
             // currentSnapshot before calling RenderSnapshot.
-            pricingModelCombo.SelectedIndex = index2 >= 0 ? index2 : 0;
+            pricingModelCombo.SelectedIndex = selectedIndex >= 0 ? selectedIndex : 0;
         }
 
         private int FindPricingModelIndex(AccountSnapshot snapshot, string modelName)
